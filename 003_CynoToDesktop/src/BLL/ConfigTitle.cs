@@ -1,0 +1,12 @@
+namespace CynoTo.Desktop.BLL
+{
+    /// <summary>
+    /// Member names match configuration keys, so renaming one breaks its lookup.
+    /// </summary>
+    public enum ConfigTitle
+    {
+        serverRootUrl,
+        applicationVersion,
+        applicationId
+    }
+}

@@ -1,0 +1,8 @@
+namespace CynoTo.Desktop
+{
+    public enum EntityType
+    {
+        Brand, Generic, GenericSynonym, TheraCtg, Content, ContentSynonym, DrugCtg, Company, Miscellaneous, UnIdentified
+    }
+
+}
