@@ -39,7 +39,9 @@ namespace RegistryHelper
     public enum CynoToRegistryKey
     {
         Path,
-        LocalAppData
+        LocalAppData,
+        InstallPath,
+        InstallFolder
     }
 
 }

@@ -2,7 +2,7 @@ namespace CynoTo.Desktop
 {
     public enum EntityType
     {
-        Brand, Generic, GenericSynonym, TheraCtg, Content, ContentSynonym, DrugCtg, Company, Miscellaneous, UnIdentified
+        Brand, Generic, GenericSynonym, TheraCtg, Content, ContentSynonym, DrugCtg, Company, Miscellaneous, UnIdentified, ItemCtg, Misc
     }
 
 }

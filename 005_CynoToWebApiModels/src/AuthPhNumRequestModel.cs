@@ -248,6 +248,10 @@ namespace CynoTo.WebApiModels
       //endregion FormularyManager
 
       //region FormularyData
+      public class AuthenModel
+      {
+      }
+
       public class FormularyDataRequestModel : AuthenModel
       {
 

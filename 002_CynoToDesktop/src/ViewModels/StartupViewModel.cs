@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 
-using CynoTo.Desktop.Commands;
 using CynoTo.Desktop.BLL;
 using CynoTo.Desktop.BLL.Security;
 using CynoTo.Desktop.BLL.WebApiManagers;

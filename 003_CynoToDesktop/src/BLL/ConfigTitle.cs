@@ -1,4 +1,4 @@
-namespace CynoTo.Desktop.BLL
+namespace CynoTo.Desktop.DataAccess
 {
     /// <summary>
     /// Member names match configuration keys, so renaming one breaks its lookup.

@@ -4,11 +4,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SQLite;
-using CynoTo.Desktop.Utilities;
 using System.Text;
 using System.IO;
 using System.Reflection;
-using CynoTo.Desktop.Database;
 using RegistryHelper;
 
 namespace CynoTo.Desktop.DataAccess

@@ -44,6 +44,86 @@ namespace CynoTo.WebApiModels.JsonDataModel
         public bool f { get; set; }
         public int g { get; set; }
     }
+    public class ItemSet
+    {
+        public int ItemId { get; set; }
+        public int ItemCategoryId { get; set; }
+        public int BrandId { get; set; }
+        public int CompanyId { get; set; }
+        public string BrandExtension { get; set; }
+        public string DosageForm { get; set; }
+        public string DosageFormExtension { get; set; }
+        public string PackSize { get; set; }
+        public string RegistrationNumber { get; set; }
+        public string Strength { get; set; }
+    }
+
+    public class AdBrandSet
+    {
+        public int ContentId { get; set; }
+        public string FileName { get; set; }
+        public int CompanyId { get; set; }
+        public int BrandId { get; set; }
+        public int DataSubsetId { get; set; }
+    }
+
+    public class PrescriptionSet
+    {
+        public int PrescriptionId { get; set; }
+        public int ItemCategoryId { get; set; }
+        public int PrescriptionTypeId { get; set; }
+        public string PrescriptionText { get; set; }
+    }
+
+    public class BrandGenericSet
+    {
+        public int BrandGenericId { get; set; }
+        public int BrandId { get; set; }
+        public int GenericId { get; set; }
+        public int DataSubsetId { get; set; }
+    }
+
+    public class PrescriptionTypeModel
+    {
+        public int PrescriptionTypeId { get; set; }
+        public string TypeName { get; set; }
+        public int TypeSequence { get; set; }
+        public int TypeColour { get; set; }
+    }
+
+    public class DataSubsetModel
+    {
+        public int DataSubsetId { get; set; }
+        public int DataSetId { get; set; }
+        public string DataSubsetName { get; set; }
+        public string DataSubsetCurrency { get; set; }
+        public System.DateTime DateLastUpdated { get; set; }
+        public System.DateTime DatePublished { get; set; }
+        public string Remarks { get; set; }
+        public bool IsDisabled { get; set; }
+        public System.DateTime Date_Created { get; set; }
+        public System.DateTime Date_Modified { get; set; }
+    }
+
+    public class InteractionMasterSet
+    {
+        public int InteractionMasterId { get; set; }
+        public string AdditionalInfo { get; set; }
+        public string Severity { get; set; }
+        public string Effect { get; set; }
+        public string Mechanism { get; set; }
+        public string Management { get; set; }
+        public string BookReference { get; set; }
+    }
+
+    public class InteractionDetailSet
+    {
+        public int InteractionDetailId { get; set; }
+        public int GenericId { get; set; }
+        public int InteractionMasterId { get; set; }
+        public bool InteractionGroup { get; set; }
+    }
+
     /// <summary>
     /// The downloadable data payload. Any list left out of the JSON deserializes as null, not
     /// empty, so consumers should guard each collection.

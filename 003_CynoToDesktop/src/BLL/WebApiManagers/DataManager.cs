@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using CynoTo.Desktop.DataAccess;
 using CynoTo.WebApiModels;
 using CynoTo.WebApiModels.JsonDataModel;
-using Microsoft.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace CynoTo.Desktop.BLL.WebApiManagers
@@ -194,10 +193,10 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             var actionToPerform = new ActionToPerform(true, "");
             try
             {
-                var email = CynoTo.Desktop.BLL.WebApiManagers.AppProfileManager.Email;
+                var email = CynoTo.Desktop.BLL.AppProfileManager.Email;
                 // The URL ends with a backslash after the email. The server route is expected to
                 // accept it in that form.
-                var imagesDownloadUrl = CynoTo.Desktop.BLL.WebApiManagers.AppProfileManager.ServerRootUrl + "ads/adsDownload/" + email + "\\";
+                var imagesDownloadUrl = CynoTo.Desktop.BLL.AppProfileManager.ServerRootUrl + "ads/adsDownload/" + email + "\\";
                 // DownloadFileAsync returns at once. The returned action means the download has
                 // started, not finished, and completion or failure is reported through the
                 // webClient events. ProcessImages must run only after completion.
@@ -607,8 +606,8 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             var categoriesList = updatedJson.Categories;
             dataUpdate.Categories = categoriesList.Select(x => new Category()
             {
-                CategoryId = x.CategoryId,
-                CategoryName = x.CategoryName
+                CategoryId = x.a,
+                CategoryName = x.b
             }).ToList();
             categoriesList.Clear();
             categoriesList = null;
@@ -660,11 +659,11 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             var itemCategoryList = updatedJson.ItemCategories;
             dataUpdate.ItemCategories = itemCategoryList.Select(x => new ItemCategory()
             {
-               ContentId=x.ContentId,
-               ItemCategoryId=x.ItemCategoryId,
-               TherapeuticId=x.TherapeuticId,
-               DrugCategoryId=x.DrugCategoryId,
-               IsBrandwise=x.IsBrandwise
+               ContentId=x.c,
+               ItemCategoryId=x.a,
+               TherapeuticId=x.b,
+               DrugCategoryId=x.d,
+               IsBrandwise=x.e
             }).ToList();
             itemCategoryList.Clear();
             itemCategoryList = null;
@@ -672,13 +671,13 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             var itemPricesList = updatedJson.ItemPrices;
             dataUpdate.ItemPrices = itemPricesList.Select(x => new ItemPrice()
             {
-                ItemPriceId = x.ItemPriceId,
-                AutoUpdatePrice = x.AutoUpdatePrice,
-                DataSubsetId=x.DataSubsetId,
-                InPatientPrice=x.InPatientPrice,
-                ItemId=x.ItemId,
-                RetailPrice=x.RetailPrice,
-                TradePrice=x.TradePrice
+                ItemPriceId = x.a,
+                AutoUpdatePrice = x.f,
+                DataSubsetId=x.g,
+                InPatientPrice=x.e,
+                ItemId=x.b,
+                RetailPrice=x.d,
+                TradePrice=x.c
               }).ToList();
             itemPricesList.Clear();
             itemPricesList = null;
