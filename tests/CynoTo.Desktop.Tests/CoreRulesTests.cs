@@ -87,6 +87,7 @@ namespace CynoTo.Desktop.Tests
         public void CryptographyRoundTripsUnderTheSeedOfTheHighestInteractionMaster()
         {
             var seed = "a seed of 18 bytes";
+            Database.ResetDatabase(true);
             try
             {
                 new InteractionMaster { InteractionMasterId = 1, Severity = "not the seed" }.InsertSync();

@@ -331,8 +331,8 @@ namespace CynoTo.Desktop.DataAccess
             {
                 try
                 {
-                    string command = "SELECT * FROM Brand WHERE DrugId < 1000000 AND DataSubset = ?";
-                    var totalBrands = dbase.Query<CategoryInfo>(command, Database.DataSubsetId);
+                    string command = "SELECT * FROM Brand WHERE CategoryId < 1000000 AND DataSubsetId = ?";
+                    result = dbase.Query<CategoryInfo>(command, Database.DataSubsetId);
                 }
                 catch (SQLiteException)
                 {

@@ -105,8 +105,8 @@ namespace CynoTo.Desktop.DataAccess
         }
 
         /// <summary>
-        /// The offset of 4 skips the "||" plus the space on each side. For example, "Abc || Xyz"
-        /// gives index 4, the start becomes 8, and the result is "Xyz".
+        /// The offset of 2 skips the "||", and Trim drops a space around it. For example, "Abc ||
+        /// Xyz" gives index 4, the start becomes 6, and the result is "Xyz".
         /// </summary>
         public string ExtractCompanyName()
         {
@@ -114,7 +114,7 @@ namespace CynoTo.Desktop.DataAccess
             var index = CategoryName.IndexOf(@"||");
             if (index != -1)
             {
-                index += 4;
+                index += 2;
                 company = CategoryName.Substring(index, (CategoryName.Length - index)).Trim();
             }
 

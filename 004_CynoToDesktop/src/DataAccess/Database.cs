@@ -347,6 +347,8 @@ namespace CynoTo.Desktop.DataAccess
                 dbConnection.CreateTable<Terminal>();
                 dbConnection.CreateTable<RequestHistory>();
                 dbConnection.CreateTable<Token>();
+                dbConnection.CreateTable<Bookmark>();
+                dbConnection.CreateTable<BookmarkDetail>();
                 // Each interaction master pairs every group-1 generic with the generics in the
                 // other group, which yields one directed row per pair.
                 var sqlQuery = string.Format(@"CREATE VIEW IF NOT EXISTS 'Interaction' AS SELECT interact.FirstGeneric AS FirstGeneric, interact.SecondGeneric AS SecondGeneric, {0}.* FROM ( SELECT det1.GenericID AS FirstGeneric, det2.GenericID AS SecondGeneric, det1.{0}Id FROM {1} det1, {1} det2 WHERE det1.GenericId <> det2.GenericId AND det1.InteractionGroup = 1 AND det1.{0}Id = det2.{0}Id AND det1.InteractionGroup <> det2.InteractionGroup ) AS interact JOIN {0} ON {0}.{0}Id = interact.{0}Id;", InteractionMaster.TableName, InteractionDetail.TableName);
