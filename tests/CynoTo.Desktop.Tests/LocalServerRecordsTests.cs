@@ -12,7 +12,7 @@ namespace CynoTo.Desktop.Tests
     {
         private static Terminal NewTerminal(string name, DateTime lastRequest)
         {
-            return new Terminal { DeviceIdentifier = "device-" + name, IPAddress = "10.0.0." + name, ComputerName = "PC-" + name, LastRequestTime = lastRequest };
+            return new Terminal { DeviceIdentifier = "device-" + name, IPAddress = "127.0.1." + name, ComputerName = "PC-" + name, LastRequestTime = lastRequest };
         }
 
         [Fact]
@@ -38,7 +38,7 @@ namespace CynoTo.Desktop.Tests
             Assert.True(Terminal.AddOrUpdateTerminal(moved).IsSuccesful);
 
             var terminals = Terminal.GetAllTerminals();
-            Assert.Equal(new[] { "10.0.0.1", "10.0.0.3" }, terminals.Select(x => x.IPAddress));
+            Assert.Equal(new[] { "127.0.1.1", "127.0.1.3" }, terminals.Select(x => x.IPAddress));
             Assert.Equal(now.AddMinutes(5), terminals[0].LastRequestTime);
 
             Assert.True(first.Delete().IsSuccesful);
@@ -46,7 +46,7 @@ namespace CynoTo.Desktop.Tests
             Assert.Single(Terminal.GetAllTerminals());
             using (var dbConnection = Database.DBConnection)
             {
-                Assert.False(dbConnection.Table<RequestHistory>().Any(x => x.TerminalId == first.TerminalId));
+                Assert.Empty(dbConnection.Table<RequestHistory>().Where(x => x.TerminalId == first.TerminalId).ToList());
             }
         }
 
@@ -66,13 +66,13 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public void TokensAreGeneratedFoundAndDisabled()
         {
-            var token = new Token { IPAddress = "10.0.0.5", ExpiryTimeStamp = DateTime.Now.AddHours(1).ToString() };
+            var token = new Token { IPAddress = "127.0.1.5", ExpiryTimeStamp = DateTime.Now.AddHours(1).ToString() };
 
             var content = token.GenerateToken();
 
             Assert.Equal(32, content.Length);
-            Assert.Equal("10.0.0.5", Token.Get(content).IPAddress);
-            Assert.NotEqual(content, new Token { IPAddress = "10.0.0.5", ExpiryTimeStamp = "" }.GenerateToken());
+            Assert.Equal("127.0.1.5", Token.Get(content).IPAddress);
+            Assert.NotEqual(content, new Token { IPAddress = "127.0.1.5", ExpiryTimeStamp = "" }.GenerateToken());
             token.DisableToken();
             Assert.Equal(0, Token.Get(content).TokenId);
             Assert.Null(Token.Get(" "));
