@@ -129,7 +129,7 @@ namespace CynoTo.Desktop.Tests
         {
             await StartupDriver.DownloadFreeDataSetAsync(1);
             AppProfileManager.WasUpdateAvailable = false;
-            await StartWithDataChecked(8, "BeginApp");
+            await StartWithDataCheckedLongAgo();
             Assert.Equal("Your data is already up-to-date.", AppProfileManager.NextAction.Error);
             Assert.False(AppProfileManager.WasUpdateAvailable);
 
@@ -138,7 +138,7 @@ namespace CynoTo.Desktop.Tests
             File.SetLastWriteTimeUtc(dataSetFile, DateTime.UtcNow.AddHours(1));
             try
             {
-                await StartWithDataChecked(8, "BeginApp");
+                await StartWithDataCheckedLongAgo();
             }
             finally
             {
@@ -165,12 +165,16 @@ namespace CynoTo.Desktop.Tests
             Assert.Contains("not been updated for 40 days", offline.Error);
         }
 
-        private static async Task StartWithDataChecked(int daysAgo, string form)
+        /// <summary>
+        /// Starts with data whose last update check is older than its interval, so the check runs
+        /// and the app begins.
+        /// </summary>
+        private static async Task StartWithDataCheckedLongAgo()
         {
-            AppProfileManager.LastDataUpdateCheckDate = DateTime.Now.AddDays(-daysAgo);
+            AppProfileManager.LastDataUpdateCheckDate = DateTime.Now.AddDays(-8);
             AppProfileManager.SetProfile();
             var driver = new StartupDriver();
-            await driver.Expect(form, driver.ViewModel.BeginStartup);
+            await driver.Expect("BeginApp", driver.ViewModel.BeginStartup);
         }
 
         [Fact]
