@@ -23,7 +23,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task LoadTypesEachIdRangeAndKeepsInteractorsOutOfTheInfoLists()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
 
             var napa = Find(EntityViewModel.Brands, 100001);
             Assert.Equal(("Napa Extra", "Beximco"), (napa.Title, napa.CompanyName));
@@ -48,7 +48,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task SearchFilterAndSelect()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             var found = new ObservableCollection<EntityViewModel>();
 
             await EntityViewModel.SearchAsync("war", EntityViewModel.Interactors, found);
@@ -71,7 +71,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task ABrandAndAGenericGiveTheirInteractionWithTheReferredTexts()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             EntityViewModel.SelectInteractor(Find(EntityViewModel.Interactors, 100001));
             EntityViewModel.SelectInteractor(Find(EntityViewModel.Interactors, 3000003));
 
@@ -91,7 +91,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task InformationOfBrandsGenericsAndContents()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             var decrypt = new CryptographyManager();
 
             Assert.Equal(new[] { "Paracetamol", "Caffeine" }, Find(EntityViewModel.Brands, 100001).BrandGenerics.Select(x => x.Title));
@@ -144,7 +144,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task SavedSelectionIsRestoredAfterAReload()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             EntityViewModel.SelectInteractor(Find(EntityViewModel.Interactors, 100001));
             EntityViewModel.SelectInteractor(Find(EntityViewModel.Interactors, 3000003));
 
@@ -160,7 +160,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task BookmarksKeepTheirDrugs()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             var drugs = new List<Category> { new Category { CategoryId = 100001 }, new Category { CategoryId = 3000003 } };
 
             var id = new Bookmark("", drugs).Insert();

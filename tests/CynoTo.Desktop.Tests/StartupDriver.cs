@@ -90,14 +90,13 @@ namespace CynoTo.Desktop.Tests
         }
 
         /// <summary>
-        /// Signs up and downloads a free data set whose only subset begins the app.
+        /// Signs up and downloads the northern free data set (1), whose only subset begins the app.
         /// </summary>
-        public static async Task<StartupDriver> DownloadFreeDataSetAsync(int dataSetId = 1)
+        public static async Task DownloadFreeDataSetAsync()
         {
             var driver = await SignUpAsync();
             await driver.Expect("ShowDataSetsForm", driver.ViewModel.BeginDataSetsFetch);
-            await driver.Expect("BeginApp", () => driver.ViewModel.SelectDataSet(driver.ViewModel.DataSets.Single(x => x.DataSetId == dataSetId)));
-            return driver;
+            await driver.Expect("BeginApp", () => driver.ViewModel.SelectDataSet(driver.ViewModel.DataSets.Single(x => x.DataSetId == 1)));
         }
     }
 }

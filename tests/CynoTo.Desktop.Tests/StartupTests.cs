@@ -58,7 +58,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task FreeDataSetsDownloadAndBeginTheApp()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             Assert.True(File.Exists(Path.Combine(AppProfileManager.AppFolderPath, "Images", "ad-warfin.png")));
             Assert.Equal(101, Database.DataSubsetId);
             Assert.Equal("Welcome to the northern catalogue.", AppProfileManager.StartupMessage);
@@ -127,7 +127,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task StartWithDataChecksForUpdates()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             AppProfileManager.WasUpdateAvailable = false;
             await StartWithDataCheckedLongAgo();
             Assert.Equal("Your data is already up-to-date.", AppProfileManager.NextAction.Error);
@@ -180,7 +180,7 @@ namespace CynoTo.Desktop.Tests
         [Fact]
         public async Task DownloadDataAndResetApplication()
         {
-            await StartupDriver.DownloadFreeDataSetAsync(1);
+            await StartupDriver.DownloadFreeDataSetAsync();
             var dataManager = new DataManager();
             Assert.Equal(ActionType.DownloadData, (await dataManager.DownloadData(AppProfileManager.DeviceId, 1)).ActionDetail);
             var refused = await dataManager.DownloadData(AppProfileManager.DeviceId, 7);
