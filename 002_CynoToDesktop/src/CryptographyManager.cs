@@ -26,7 +26,7 @@ namespace CynoTo.Desktop
                 throw new ArgumentNullException("guid", "Parameter GUID cannot be assigned to null");
             }
 
-            if (guid.Length < 15 && guid.Length > 20)
+            if (guid.Length < 15 || guid.Length > 20)
             {
                 throw new ArgumentOutOfRangeException("guid", "Parameter GUID must not have length less than 15 or greater than 20.");
             }

@@ -37,10 +37,18 @@ namespace CynoTo.Desktop.Tests
             Assert.Equal("Square", Find(EntityViewModel.Companies, 6000002).Title);
             Assert.Equal(new[] { 100001, 100002, 3000001, 3000002, 3000003, 3500001, 4000001 }, EntityViewModel.Interactors.Select(x => x.Id).OrderBy(x => x));
 
-            // A content that only interacts is listed among the interactors alone.
-            CategoryInfo.InsertAllSync(new List<CategoryInfo> { new CategoryInfo { CategoryId = 5000009, CategoryName = new CryptographyManager().Encrypt("Vitamin K"), DataSubsetId = 101, GenericCount = -1 } });
+            // A content or drug category that only interacts is listed among the interactors alone,
+            // as its own type.
+            var crypto = new CryptographyManager();
+            CategoryInfo.InsertAllSync(new List<CategoryInfo>
+            {
+                new CategoryInfo { CategoryId = 5000009, CategoryName = crypto.Encrypt("Vitamin K"), DataSubsetId = 101, GenericCount = -1 },
+                new CategoryInfo { CategoryId = 2000009, CategoryName = crypto.Encrypt("Antiplatelets"), DataSubsetId = 101, GenericCount = -1 }
+            });
             await EntityViewModel.LoadDataAsync();
             Assert.Equal("Vitamin K", Find(EntityViewModel.Interactors, 5000009).Title);
+            Assert.Equal(EntityType.DrugCtg, Find(EntityViewModel.Interactors, 2000009).Type);
+            Assert.DoesNotContain(EntityViewModel.DrugCtgs, x => x.Id == 2000009);
             Assert.DoesNotContain(EntityViewModel.InfoSearchEntities, x => x.Id == 5000009);
             Assert.DoesNotContain(EntityViewModel.Contents, x => x.Id == 5000009);
         }

@@ -62,8 +62,8 @@ namespace CynoTo.Desktop.Tests
         }
 
         /// <summary>
-        /// A new email logs in, is verified through the stand-in's link, registers its details
-        /// and reaches the subscribe form.
+        /// A new email logs in, has the verification email resent, is verified through the
+        /// stand-in's link, registers its details and reaches the subscribe form.
         /// </summary>
         public static async Task<StartupDriver> SignUpAsync()
         {
@@ -75,6 +75,7 @@ namespace CynoTo.Desktop.Tests
 
             await driver.Expect("ShowVerifForm", vm.BeginVerifCheck);
             Assert.Contains("not been verified", vm.VerifMessage);
+            await driver.Expect("ShowVerifForm", vm.ResendVerifEmail);
             using (var client = new HttpClient())
             {
                 (await client.GetAsync(AppProfileManager.ServerRootUrl + "authen/verifyemail/" + AppProfileManager.Guid)).EnsureSuccessStatusCode();

@@ -74,11 +74,18 @@ namespace CynoTo.Desktop.Tests
         }
 
         [Fact]
-        public async Task AFailedTransferResetsTheAppWithItsMessage()
+        public async Task AFailedTokenRequestIsShownAndAFailedTransferResetsTheApp()
         {
             var driver = await StartupDriver.SignUpAsync();
             var vm = driver.ViewModel;
             await driver.Expect("ShowDataSetsForm", vm.BeginDataSetsFetch);
+            var serverRootUrl = AppProfileManager.ServerRootUrl;
+            LoseTheServer();
+            await driver.Expect("ShowDataSetsForm", () => vm.SelectDataSet(vm.DataSets.Single(x => x.DataSetId == 1)));
+            Assert.StartsWith("Can't connect to Server.", vm.DataSetsMessage);
+            Assert.Equal(ActionType.GetDownloadToken, vm.CurrentAction.ActionDetail);
+            AppProfileManager.ServerRootUrl = serverRootUrl;
+
             var dataSetFile = StandInServer.DataSetFile(1);
             File.Move(dataSetFile, dataSetFile + ".away");
             try
@@ -153,16 +160,25 @@ namespace CynoTo.Desktop.Tests
             AppProfileManager.SetProfile();
             Assert.Equal(ActionType.Reset, (await new DataManager().InitialCheckForUpdate()).ActionDetail);
 
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            AppProfileManager.ServerRootUrl = new Uri("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/api/");
-            closed.Stop();
+            LoseTheServer();
             AppProfileManager.Guid = guid;
             AppProfileManager.LastDataUpdateCheckDate = DateTime.Now.AddDays(-40);
             AppProfileManager.SetProfile();
             var offline = await new DataManager().InitialCheckForUpdate();
             Assert.Equal(ActionType.Reset, offline.ActionDetail);
             Assert.Contains("not been updated for 40 days", offline.Error);
+        }
+
+        /// <summary>
+        /// Points the program at a loopback port that nothing listens on, as when the connection
+        /// is lost.
+        /// </summary>
+        private static void LoseTheServer()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            AppProfileManager.ServerRootUrl = new Uri("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/api/");
+            closed.Stop();
         }
 
         /// <summary>

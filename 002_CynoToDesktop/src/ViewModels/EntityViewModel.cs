@@ -119,7 +119,7 @@ namespace CynoTo.Desktop.ViewModels
             set
             {
                 _brandGenerics = value;
-                OnPropertyChanged("Generics");
+                OnPropertyChanged("BrandGenerics");
             }
         }
         
@@ -390,9 +390,10 @@ namespace CynoTo.Desktop.ViewModels
                 }
                 else if (viewModel.Id < 3000000) //DRUG_CATEGORIES Categories (THERA)
                 {
+                    viewModel.Type = EntityType.DrugCtg;
+
                     if (!IsInteractor(viewModel))
                     {
-                        viewModel.Type = EntityType.DrugCtg;
                         DrugCtgs.Add(viewModel);
                     }
                 }

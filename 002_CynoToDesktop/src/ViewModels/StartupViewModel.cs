@@ -479,6 +479,7 @@ namespace CynoTo.Desktop.ViewModels
 			IsIndeterminate = true;
 			LoadingMessage = "Checking your verification status...";
 			ActionToPerform response = await _authenManager.CheckIsVerified();
+			NextAction = response;
 
 			if (response.ActionDetail == ActionType.Error)
 			{
@@ -911,8 +912,9 @@ namespace CynoTo.Desktop.ViewModels
 		}
 
 		/// <summary>
-		/// Pushes the download step first, so the back stack and error routing treat downloading as
-		/// the current step. The rest of the download continues in the WebClient handlers.
+		/// Pushes the download step first, so the back stack treats downloading as the current
+		/// step. A failed token request pops it again, so the error is shown on the form that
+		/// started the download. The rest of the download continues in the WebClient handlers.
 		/// </summary>
 		private async void Download()
 		{
@@ -922,6 +924,7 @@ namespace CynoTo.Desktop.ViewModels
 
 			if (NextAction.ActionDetail == ActionType.Error)
 			{
+				UpdateBackActions();
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
 			else if (NextAction.ActionDetail == ActionType.DownloadFiles)

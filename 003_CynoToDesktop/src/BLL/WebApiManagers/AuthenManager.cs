@@ -38,6 +38,16 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             AppProfileManager.Email = email.Trim();
             AppProfileManager.Guid = serverResponse.GUID;
             AppProfileManager.SetProfile();
+            SetNextStep(serverResponse, action);
+            return action;
+        }
+
+        /// <summary>
+        /// A new account is sent to register its details, an account without a valid scratch card
+        /// to subscribe, any other to download.
+        /// </summary>
+        private static void SetNextStep(AuthPhNumResponseModel serverResponse, ActionToPerform action)
+        {
             action.IsVerificationRequired = serverResponse.IsInstallationVerificationRequired;
 
             if (!serverResponse.IsNumberExist || !serverResponse.IsInfoVerified)
@@ -52,8 +62,6 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             {
                 action.SetAction(true, string.Empty, ActionType.Download);
             }
-
-            return action;
         }
 
         /// <summary>
@@ -121,7 +129,8 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
         }
 
         /// <summary>
-        /// Logs in again with the saved email to learn whether its verification is done.
+        /// Logs in again with the saved email to learn whether its verification is done, and if
+        /// so, which step comes next.
         /// </summary>
         public async Task<ActionToPerform> CheckIsVerified()
         {
@@ -131,6 +140,10 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             if (serverResponse != null && serverResponse.IsInstallationVerificationRequired)
             {
                 action.SetAction(false, "Your email address has not been verified yet. Please follow the link in the verification email.", ActionType.ReportError);
+            }
+            else if (serverResponse != null)
+            {
+                SetNextStep(serverResponse, action);
             }
 
             return action;
