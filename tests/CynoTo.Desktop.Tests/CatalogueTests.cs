@@ -129,11 +129,13 @@ namespace CynoTo.Desktop.Tests
 
             Assert.Equal(2, ItemCategory.GetItemCategory(5000002).ItemCategoryId);
             Assert.Equal(new[] { 1000001, 1000002 }, ItemCategory.GetTherapeuticCatIds(new List<int> { 1, 2 }));
-            Assert.Equal(new[] { 2000001, 2000001 }, ItemCategory.GetDrugCatIds(new List<int> { 1, 2 }));
+            Assert.Equal(new[] { 2000001, 2000001 }, ItemCategory.GetDrugCatIds(new List<int> { 1, 2, 3 }));
 
             var stored = Category.GetAllNames().Single(x => x.CategoryId == 100001).CategoryName;
             Assert.Equal(100001, CategoryInfo.GetByName(stored.Substring(0, 30)).CategoryId);
             Assert.Equal(0, CategoryInfo.GetByName("no such name").CategoryId);
+            CategoryInfo.InsertAllSync(new List<CategoryInfo> { new CategoryInfo { CategoryId = 4000009, CategoryName = "St John's wort", DataSubsetId = 101 } });
+            Assert.Equal(4000009, CategoryInfo.GetByName("St John's").CategoryId);
             var brand = new CategoryInfo { CategoryId = 100001, CategoryName = decrypt.Decrypt(stored) };
             Assert.Equal(("Napa Extra", "Beximco"), (brand.ExtractBrandName(), brand.ExtractCompanyName()));
             brand.CategoryName = "Napa Extra || Beximco";

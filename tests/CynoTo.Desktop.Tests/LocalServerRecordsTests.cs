@@ -51,11 +51,12 @@ namespace CynoTo.Desktop.Tests
         }
 
         [Fact]
-        public void UpdateIsRequiredWhenTheServerDataIsNewerThanTheTerminalsDownload()
+        public void UpdateIsRequiredUntilTheTerminalHasDownloadedTheServersNewestData()
         {
             Database.ResetDatabase();
             var terminal = NewTerminal("4", DateTime.Now);
-            Terminal.AddTerminal(terminal);
+            Assert.True(Terminal.AddTerminal(terminal, true).IsSuccesful);
+            Assert.True(Terminal.IsUpdateRequired("device-4", new DateTime(2026, 12, 3)));
             terminal.UpdateDownloadDate(new DateTime(2026, 12, 1));
 
             Assert.True(Terminal.IsUpdateRequired("device-4", new DateTime(2026, 12, 3)));
@@ -89,8 +90,8 @@ namespace CynoTo.Desktop.Tests
 
                 Assert.True(new RequestHistory { TerminalId = 7, RequestTime = now.AddMinutes(2) }.IsValidRequestTime(dbConnection));
                 Assert.False(new RequestHistory { TerminalId = 8, RequestTime = now }.IsValidRequestTime(dbConnection));
-                Assert.True(new RequestHistory { TerminalId = 7, RequestTime = now.AddMinutes(1) }.IsValidRequestTime(dbConnection, 2));
-                Assert.False(new RequestHistory { TerminalId = 7, RequestTime = now.AddMinutes(2) }.IsValidRequestTime(dbConnection, 2));
+                Assert.True(new RequestHistory { TerminalId = 7, RequestTime = now.AddMinutes(2) }.IsValidRequestTime(dbConnection, 2));
+                Assert.False(new RequestHistory { TerminalId = 7, RequestTime = now }.IsValidRequestTime(dbConnection, 2));
             }
         }
     }

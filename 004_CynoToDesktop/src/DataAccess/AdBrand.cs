@@ -94,7 +94,7 @@ namespace CynoTo.Desktop.DataAccess
             {
                 // The whole table is read before filtering, so StartsWith with OrdinalIgnoreCase
                 // runs in .NET rather than in SQL.
-                result = Connection.Table<AdBrand>().ToList().Where(x => x.FileName.StartsWith(bottomFileNameStart, StringComparison.OrdinalIgnoreCase) && x.DataSubsetId == Database.DataSubsetId).FirstOrDefault();
+                result = Connection.Table<AdBrand>().ToList().Where(x => x.FileName != null && x.FileName.StartsWith(bottomFileNameStart, StringComparison.OrdinalIgnoreCase) && x.DataSubsetId == Database.DataSubsetId).FirstOrDefault();
                
             }
             catch (Exception) { }

@@ -93,7 +93,7 @@ namespace CynoTo.Desktop.DataAccess
                             dbase.Close();
                             System.Threading.Thread.Sleep(new TimeSpan(0, 0, 1));
                             Console.WriteLine("Get profile from DAL -> GetProfile: " + exc.Message);
-                            return GetProfile();
+                            return GetProfile(isForced);
                         }
                         else
                         {

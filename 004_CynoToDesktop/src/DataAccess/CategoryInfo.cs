@@ -140,7 +140,7 @@ namespace CynoTo.Desktop.DataAccess
                     while (occurenceIndex != -1)
                     {
                         occurenceIndex += 2;
-                        occurenceIndex = nameWithCompany.IndexOfAny(searchString, occurenceIndex);
+                        occurenceIndex = occurenceIndex <= nameWithCompany.Length ? nameWithCompany.IndexOfAny(searchString, occurenceIndex) : -1;
                         if (occurenceIndex != -1)
                         {
                             nameWithCompany = nameWithCompany.Insert(occurenceIndex, String.Format("{0}", '\\'));
@@ -148,9 +148,8 @@ namespace CynoTo.Desktop.DataAccess
                     }
 
                     // The value is bound as a parameter, and "|| '%'" makes it a prefix match.
-                    // LIKE here has no ESCAPE clause, so inserted backslashes are matched as
-                    // literal characters.
-                    string sqlQuery = string.Format(@"SELECT * FROM {0} WHERE CategoryName LIKE ? || '%';", CategoryInfo.TableName);
+                    // The ESCAPE clause makes each inserted backslash match the quote after it.
+                    string sqlQuery = string.Format(@"SELECT * FROM {0} WHERE CategoryName LIKE ? || '%' ESCAPE '\';", CategoryInfo.TableName);
                     var categoryInfo = dbConnection.Query<CategoryInfo>(sqlQuery, nameWithCompany);
 
                     if (categoryInfo != null && categoryInfo.Count > 0)

@@ -209,8 +209,8 @@ namespace CynoTo.Desktop.DataAccess
         }
 
         /// <summary>
-        /// The shared static connection is left open after a successful reset and is only closed on
-        /// failure.
+        /// This sets the shared static connection, and ResetTables closes it, after committing or
+        /// rolling back.
         /// </summary>
         public static void ResetDatabase(bool deleteDataTablesOnly = false)
         {
@@ -388,11 +388,13 @@ namespace CynoTo.Desktop.DataAccess
             catch (SQLiteException e)
             {
                 dbConnection.Rollback();
+                dbConnection.Close();
                 throw;
             }
             catch (Exception e)
             {
                 dbConnection.Rollback();
+                dbConnection.Close();
                 throw;
             }
         }
@@ -429,6 +431,7 @@ namespace CynoTo.Desktop.DataAccess
                 }
 
                 dbConnection.Commit();
+                dbConnection.Close();
 
                 return;
             }

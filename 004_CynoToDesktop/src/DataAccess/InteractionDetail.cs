@@ -35,8 +35,7 @@ namespace CynoTo.Desktop.DataAccess
             return task;
         }
         /// <summary>
-        /// The connection is only closed when the insert fails. After a successful insert it is
-        /// left open.
+        /// The connection is closed after the insert, whether it succeeds or fails.
         /// </summary>
         public void InsertSync()
         {
@@ -44,6 +43,7 @@ namespace CynoTo.Desktop.DataAccess
             try
             {
                 dbConnection.Insert(this);
+                dbConnection.Close();
             }
             catch (SQLiteException ex)
             {

@@ -49,8 +49,8 @@ namespace CynoTo.Desktop.DataAccess
         }
 
         /// <summary>
-        /// DrugCategoryId is nullable. .Value throws InvalidOperationException for any matched row
-        /// where it is null.
+        /// DrugCategoryId is nullable. A matched row where it is null has no drug category and gives
+        /// no id.
         /// </summary>
         public static List<int> GetDrugCatIds(List<int> itemCategoryIds)
         {
@@ -59,7 +59,7 @@ namespace CynoTo.Desktop.DataAccess
             try
             {
                 var queryResult = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId));
-                result = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId)).Select(itemCat => itemCat.DrugCategoryId.Value).ToList();
+                result = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId) && x.DrugCategoryId != null).Select(itemCat => itemCat.DrugCategoryId.Value).ToList();
             }
             catch (SQLiteException exception)
             {

@@ -39,11 +39,11 @@ namespace CynoTo.Desktop.DataAccess
                 }
                 else
                 {
-                    // With a limit, only the terminal's oldest N requests by time are searched.
-                    // For example, limit 5 checks the five earliest.
+                    // With a limit, only the terminal's newest N requests by time are searched.
+                    // For example, limit 5 checks the five latest.
                     return dbConnection.Table<RequestHistory>()
                                              .Where(x => x.TerminalId == this.TerminalId)
-                                             .OrderBy(x => x.RequestTime)
+                                             .OrderByDescending(x => x.RequestTime)
                                              .Take(limit.Value)
                                              .Any(x => x.RequestTime == this.RequestTime);
                 }

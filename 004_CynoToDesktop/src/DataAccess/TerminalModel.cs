@@ -182,8 +182,8 @@ namespace CynoTo.Desktop.DataAccess
 
         /// <summary>
         /// Removes the terminal row and all of its request history in one transaction. A busy or
-        /// locked database is retried recursively. Any other SQLite error leaves the result in its
-        /// initial state, with no Failure set.
+        /// locked database is retried recursively. Any other SQLite error is returned as a
+        /// Failure.
         /// </summary>
         public FuncResult Delete()
         {
@@ -225,6 +225,7 @@ namespace CynoTo.Desktop.DataAccess
                         dbConnection.Close();
                         return Delete();
                     }
+                    result.Failure("Database Error occured at Hospital Server");
                 }
                 catch (Exception ex)
                 {
@@ -368,13 +369,12 @@ namespace CynoTo.Desktop.DataAccess
                         }
                         if (id > 0)
                         {
-                            // When history is skipped, Success is never called, so the result
-                            // stays in its initial state even though the row was saved.
+                            // The row is saved either way; only the history entry can be skipped.
                             if (!shouldAvoidHistory)
                             {
                                 dbConnection.Insert(new RequestHistory { TerminalId = terminalDevice.TerminalId, RequestTime = terminalDevice.LastRequestTime });
-                                result.Success();
                             }
+                            result.Success();
                         }
                         else
                         {
@@ -401,8 +401,7 @@ namespace CynoTo.Desktop.DataAccess
         /// <summary>
         /// Returns null for an unknown device. Otherwise returns true when the data was never
         /// downloaded or was last downloaded before the server update. Example: a download on the
-        /// 1st and a server update on the 3rd gives true. A null DataLastDownloaded gives false,
-        /// because comparing a null value yields false.
+        /// 1st and a server update on the 3rd gives true, and so does a null DataLastDownloaded.
         /// </summary>
         public static bool? IsUpdateRequired(string deviceId, DateTime dataUpdateOnServerDate)
         {
@@ -413,7 +412,7 @@ namespace CynoTo.Desktop.DataAccess
                     try
                     {
                         var hospital = dbConnection.Find<Terminal>(x => x.DeviceIdentifier == deviceId);
-                        return hospital == null ? (bool?)null : hospital.DataLastDownloaded < dataUpdateOnServerDate;
+                        return hospital == null ? (bool?)null : hospital.DataLastDownloaded == null || hospital.DataLastDownloaded < dataUpdateOnServerDate;
                     }
                     catch (SQLiteException) { return null; }
                     catch (Exception) { return null; }
