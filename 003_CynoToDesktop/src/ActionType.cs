@@ -17,15 +17,6 @@ namespace CynoTo.Desktop
         DownloadImages,
         BeginApp,
         ResetApp,
-        DownloadData,
-        // The startup view model reads these steps under the names below.
-        Error = ReportError,
-        Reset = ResetApp,
-        DownloadFromBlobStorage = Download,
-        Terminal = TerminalLogin,
-        GetDownloadToken = SelectDataSet,
-        DownloadFiles = DownloadData,
-        ImageDownloadComplete = DownloadImages,
-        ApplicationReady = BeginApp
+        DownloadData
     }
 }

@@ -122,7 +122,7 @@ namespace CynoTo.Desktop.Tests
             };
 
             Assert.All(actions, a => Assert.False(a.IsInputValid));
-            Assert.All(actions, a => Assert.Equal(ActionType.Error, a.ActionDetail));
+            Assert.All(actions, a => Assert.Equal(ActionType.ReportError, a.ActionDetail));
             Assert.Equal("Please provide a valid scratch card number.", actions[4].Error);
             Assert.Equal("Please enter authentication code.", actions[6].Error);
         }

@@ -83,7 +83,7 @@ namespace CynoTo.Desktop.Tests
             LoseTheServer();
             await driver.Expect("ShowDataSetsForm", () => vm.SelectDataSet(vm.DataSets.Single(x => x.DataSetId == 1)));
             Assert.StartsWith("Can't connect to Server.", vm.DataSetsMessage);
-            Assert.Equal(ActionType.GetDownloadToken, vm.CurrentAction.ActionDetail);
+            Assert.Equal(ActionType.SelectDataSet, vm.CurrentAction.ActionDetail);
             AppProfileManager.ServerRootUrl = serverRootUrl;
 
             var dataSetFile = StandInServer.DataSetFile(1);
@@ -158,14 +158,14 @@ namespace CynoTo.Desktop.Tests
             AppProfileManager.Guid = Guid.NewGuid();
             AppProfileManager.LastDataUpdateCheckDate = DateTime.Now.AddDays(-8);
             AppProfileManager.SetProfile();
-            Assert.Equal(ActionType.Reset, (await new DataManager().InitialCheckForUpdate()).ActionDetail);
+            Assert.Equal(ActionType.ResetApp, (await new DataManager().InitialCheckForUpdate()).ActionDetail);
 
             LoseTheServer();
             AppProfileManager.Guid = guid;
             AppProfileManager.LastDataUpdateCheckDate = DateTime.Now.AddDays(-40);
             AppProfileManager.SetProfile();
             var offline = await new DataManager().InitialCheckForUpdate();
-            Assert.Equal(ActionType.Reset, offline.ActionDetail);
+            Assert.Equal(ActionType.ResetApp, offline.ActionDetail);
             Assert.Contains("not been updated for 40 days", offline.Error);
         }
 

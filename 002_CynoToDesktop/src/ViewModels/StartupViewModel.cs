@@ -345,7 +345,7 @@ namespace CynoTo.Desktop.ViewModels
 				LoadingMessage = "Checking for data updates...";
 				NextAction = await _dataManager.InitialCheckForUpdate();
 
-				if (NextAction.ActionDetail == ActionType.Reset)
+				if (NextAction.ActionDetail == ActionType.ResetApp)
 				{
 					OnResetApp(new EventArgs());
 				}
@@ -377,11 +377,11 @@ namespace CynoTo.Desktop.ViewModels
 					AppProfileManager.IsVerificationSent = false;
 					NextAction = await _authenManager.LogInAsync(Email, IsTosAgreed);
 
-					if (NextAction.ActionDetail == ActionType.Error)
+					if (NextAction.ActionDetail == ActionType.ReportError)
 					{
 						OnReportError(new EventArgs(), NextAction.Error);
 					}
-					else if (NextAction.ActionDetail == ActionType.DownloadFromBlobStorage)
+					else if (NextAction.ActionDetail == ActionType.Download)
 					{
 						Download();
 					}
@@ -394,13 +394,13 @@ namespace CynoTo.Desktop.ViewModels
 		}
 
 		/// <summary>
-		/// Puts Terminal on the back stack so that errors go to the terminal form and
+		/// Puts TerminalLogin on the back stack so that errors go to the terminal form and
 		/// BackFromTerminalLogin returns to login.
 		/// </summary>
 		public void SwitchToTerminal()
 		{
 			Message = "";
-			NextAction = new ActionToPerform(true, "", ActionType.Terminal);
+			NextAction = new ActionToPerform(true, "", ActionType.TerminalLogin);
 			UpdateForwardActions();
 
 			OnShowTerminalForm(new EventArgs());
@@ -414,11 +414,11 @@ namespace CynoTo.Desktop.ViewModels
 			TerminalManager terminalManager = new TerminalManager();
 			NextAction = await terminalManager.RegisterTerminal(ServerIP, ServerAuthenCode);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
-			else if (NextAction.ActionDetail == ActionType.DownloadFromBlobStorage)
+			else if (NextAction.ActionDetail == ActionType.Download)
 			{
 				Download();
 			}
@@ -431,7 +431,7 @@ namespace CynoTo.Desktop.ViewModels
 			LoadingMessage = "Logging you in...";
 			NextAction = await _authenManager.LogInAsync(Email, IsTosAgreed);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
@@ -449,7 +449,7 @@ namespace CynoTo.Desktop.ViewModels
 				UpdateForwardActions();
 				OnShowSubscribeForm(new EventArgs());
 			}
-			else if (NextAction.ActionDetail == ActionType.DownloadFromBlobStorage)
+			else if (NextAction.ActionDetail == ActionType.Download)
 			{
 				Download();
 			}
@@ -462,7 +462,7 @@ namespace CynoTo.Desktop.ViewModels
 			LoadingMessage = "Resending verification email to your address...";
 			NextAction = await _authenManager.SendVerificationRequest(true);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
@@ -481,7 +481,7 @@ namespace CynoTo.Desktop.ViewModels
 			ActionToPerform response = await _authenManager.CheckIsVerified();
 			NextAction = response;
 
-			if (response.ActionDetail == ActionType.Error)
+			if (response.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), response.Error);
 			}
@@ -495,7 +495,7 @@ namespace CynoTo.Desktop.ViewModels
 				UpdateForwardActions();
 				OnShowSubscribeForm(new EventArgs());
 			}
-			else if (NextAction.ActionDetail == ActionType.DownloadFromBlobStorage)
+			else if (NextAction.ActionDetail == ActionType.Download)
 			{
 				Download();
 			}
@@ -508,7 +508,7 @@ namespace CynoTo.Desktop.ViewModels
 			LoadingMessage = "Updating your personal information...";
 			NextAction = await _authenManager.RegisterAsync(Email, SelectedProfession, FirstName,LastName, PhoneNumber);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
@@ -533,7 +533,7 @@ namespace CynoTo.Desktop.ViewModels
 			// the first returns Subscribe.
 			NextAction = await _subscriptionManager.SubscribeCardNumber(false);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
@@ -549,11 +549,11 @@ namespace CynoTo.Desktop.ViewModels
 				// enabling fails.
 				AppProfileManager.SetProfile();
 
-				if (NextAction.ActionDetail == ActionType.Error)
+				if (NextAction.ActionDetail == ActionType.ReportError)
 				{
 					OnReportError(new EventArgs(), NextAction.Error);
 				}
-				else if (NextAction.ActionDetail == ActionType.DownloadFromBlobStorage)
+				else if (NextAction.ActionDetail == ActionType.Download)
 				{
 					Download();
 				}
@@ -567,13 +567,13 @@ namespace CynoTo.Desktop.ViewModels
 			LoadingMessage = "Fetching available regions...";
 			NextAction = await _dataManager.GetFreeDataSets();
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
-			else if (NextAction.ActionDetail == ActionType.GetDownloadToken)
+			else if (NextAction.ActionDetail == ActionType.SelectDataSet)
 			{
-				// Read only after GetFreeDataSets reports GetDownloadToken.
+				// Read only after GetFreeDataSets reports SelectDataSet.
 				DataSets = DataSetViewModel.FreeDataset;
 				UpdateForwardActions();
 				OnShowDataSetsForm(new EventArgs());
@@ -590,7 +590,7 @@ namespace CynoTo.Desktop.ViewModels
 			_selectedDataSetId = selectedDataSet.DataSetId;
 			// Set so that the UpdateForwardActions call inside Download makes the download the
 			// current step.
-			NextAction = new ActionToPerform(true, "", ActionType.DownloadFromBlobStorage);
+			NextAction = new ActionToPerform(true, "", ActionType.Download);
 			Download();
 		}
 
@@ -822,7 +822,7 @@ namespace CynoTo.Desktop.ViewModels
 				error = "Unknown Error.";
 			}
 
-			if (CurrentAction.ActionDetail == ActionType.Terminal)
+			if (CurrentAction.ActionDetail == ActionType.TerminalLogin)
 			{
 				TerminalMessage = error;
 				OnShowTerminalForm(e);
@@ -847,7 +847,7 @@ namespace CynoTo.Desktop.ViewModels
 				SubscriptionMessage = error;
 				OnShowSubscribeForm(e);
 			}
-			else if (CurrentAction.ActionDetail == ActionType.GetDownloadToken)
+			else if (CurrentAction.ActionDetail == ActionType.SelectDataSet)
 			{
 				DataSetsMessage = error;
 				OnShowDataSetsForm(e);
@@ -898,7 +898,7 @@ namespace CynoTo.Desktop.ViewModels
 			ActionToPerform response = await _authenManager.SendVerificationRequest(false);
 			AppProfileManager.SetProfile();
 
-			if (response.ActionDetail == ActionType.Error)
+			if (response.ActionDetail == ActionType.ReportError)
 			{
 				OnReportError(new EventArgs(), response.Error);
 			}
@@ -922,12 +922,12 @@ namespace CynoTo.Desktop.ViewModels
 			LoadingMessage = "Preparing to download your data...";
 			NextAction = await _dataManager.GetDownloadToken(_selectedDataSetId);
 
-			if (NextAction.ActionDetail == ActionType.Error)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
 				UpdateBackActions();
 				OnReportError(new EventArgs(), NextAction.Error);
 			}
-			else if (NextAction.ActionDetail == ActionType.DownloadFiles)
+			else if (NextAction.ActionDetail == ActionType.DownloadData)
 			{
 				// GetImages returns at once and the transfer runs on the WebClient. The completion
 				// handler expects the action returned here.
@@ -941,31 +941,31 @@ namespace CynoTo.Desktop.ViewModels
 
 		/// <summary>
 		/// Handles both download stages, telling them apart by NextAction together with the zip
-		/// file on disk. The first stage is the image zip with ImageDownloadComplete. The second is
-		/// the JSON zip with DownloadFiles. Any other combination, or a transfer error, resets the
+		/// file on disk. The first stage is the image zip with DownloadImages. The second is
+		/// the JSON zip with DownloadData. Any other combination, or a transfer error, resets the
 		/// app.
 		/// </summary>
 		private async void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
 			if (e.Error == null)
 			{
-				if (NextAction.ActionDetail == ActionType.ImageDownloadComplete && File.Exists(AppProfileManager.ImageZipFilePath))
+				if (NextAction.ActionDetail == ActionType.DownloadImages && File.Exists(AppProfileManager.ImageZipFilePath))
 				{
 					LoadingMessage = "Processing metadata...";
 					NextAction = _dataManager.ProcessImages();
 
-					if (NextAction.ActionDetail == ActionType.DownloadFiles)
+					if (NextAction.ActionDetail == ActionType.DownloadData)
 					{
 						// GetData starts the second download on the same WebClient. Its completion
-						// re-enters this handler with NextAction as DownloadFiles.
+						// re-enters this handler with NextAction as DownloadData.
 						NextAction = _dataManager.GetData(_selectedDataSetId);
 
-						if (NextAction.ActionDetail == ActionType.Error)
+						if (NextAction.ActionDetail == ActionType.ReportError)
 						{
 							OnResetApp(new EventArgs());
 						}
 					}
-					else if (NextAction.ActionDetail == ActionType.ApplicationReady)
+					else if (NextAction.ActionDetail == ActionType.BeginApp)
 					{
 						OnBeginApp(new EventArgs());
 					}
@@ -974,12 +974,12 @@ namespace CynoTo.Desktop.ViewModels
 						OnResetApp(new EventArgs());
 					}
 				}
-				else if (NextAction.ActionDetail == ActionType.DownloadFiles && File.Exists(AppProfileManager.JsonZipFilePath))
+				else if (NextAction.ActionDetail == ActionType.DownloadData && File.Exists(AppProfileManager.JsonZipFilePath))
 				{
 					LoadingMessage = "Carrying out the last few steps...";
 					NextAction = await _dataManager.ProcessDownloadedData(_selectedDataSetId);
 
-					if (NextAction.ActionDetail == ActionType.ApplicationReady)
+					if (NextAction.ActionDetail == ActionType.BeginApp)
 					{
 						OnBeginApp(new EventArgs());
 					}
