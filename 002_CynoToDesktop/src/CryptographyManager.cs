@@ -67,8 +67,8 @@ namespace CynoTo.Desktop
                 var iv = this._crypto.IV;
                 // 16 IV bytes always encode to 24 Base64 characters (6 groups of 4, ending in
                 // "=="). Decrypt relies on that length to split the string.
-                var ivEncrpyted = Convert.ToBase64String(iv);
-                var finalText = ivEncrpyted + textEncrypted;
+                var ivEncrypted = Convert.ToBase64String(iv);
+                var finalText = ivEncrypted + textEncrypted;
 
                 return finalText;
             }
@@ -84,10 +84,10 @@ namespace CynoTo.Desktop
 
             try
             {
-                string ivEncrpyted = cipherText.Substring(0, 24);
+                string ivEncrypted = cipherText.Substring(0, 24);
                 // This sets the IV on the shared instance, so calls on one instance must not
                 // overlap.
-                this._crypto.IV = Convert.FromBase64String(ivEncrpyted);
+                this._crypto.IV = Convert.FromBase64String(ivEncrypted);
                 cipherText = cipherText.Substring(24);
 
                 var buffer = Convert.FromBase64String(cipherText);

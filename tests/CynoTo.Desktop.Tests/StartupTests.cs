@@ -127,8 +127,8 @@ namespace CynoTo.Desktop.Tests
             Assert.NotEmpty(EntityViewModel.Interactors);
 
             var terminalManager = new TerminalManager();
-            Assert.True((await terminalManager.UnegisterTerminal(vm.ServerAuthenCode, false)).IsSuccesful);
-            Assert.False((await terminalManager.UnegisterTerminal(vm.ServerAuthenCode, false)).IsSuccesful);
+            Assert.True((await terminalManager.UnregisterTerminal(vm.ServerAuthenCode, false)).IsSuccesful);
+            Assert.False((await terminalManager.UnregisterTerminal(vm.ServerAuthenCode, false)).IsSuccesful);
         }
 
         [Fact]

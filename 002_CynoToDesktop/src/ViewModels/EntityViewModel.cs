@@ -81,8 +81,8 @@ namespace CynoTo.Desktop.ViewModels
                     if(_brandGenericIds == null || _brandGenericIds.Count < 1)
                     {
                         _brandGenericIds = new List<int>();
-                        var x = BrandGeneric.GetGenericsSync(this.Id);
-                        _brandGenericIds = (x == null) ? _brandGenericIds : x;
+                        var genericIds = BrandGeneric.GetGenericsSync(this.Id);
+                        _brandGenericIds = (genericIds == null) ? _brandGenericIds : genericIds;
                     }
                 }
 
@@ -103,10 +103,10 @@ namespace CynoTo.Desktop.ViewModels
                     if (_brandGenerics == null || _brandGenerics.Count == 0)
                     {
                         _brandGenerics = new List<EntityViewModel>();
-                        var x = (from a in Generics where (BrandGenericIds.Contains(a.Id)) select a).Distinct().ToList();
-                        if (x != null)
+                        var generics = (from a in Generics where (BrandGenericIds.Contains(a.Id)) select a).Distinct().ToList();
+                        if (generics != null)
                         {
-                            _brandGenerics = x;
+                            _brandGenerics = generics;
                         }
                     }
                 }

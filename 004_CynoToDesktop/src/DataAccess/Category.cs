@@ -211,10 +211,10 @@ namespace CynoTo.Desktop.DataAccess
                     // Generics and miscellaneous categories are 3000000 to 4999999. Ids from
                     // 5000000 onward are content titles.
                     int lowerBound = 2999999, upperBound = 5000000;
-                    var comps = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
-                    if (comps != null && comps.Count > 0)
+                    var categories = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
+                    if (categories != null && categories.Count > 0)
                     {
-                        result = comps;
+                        result = categories;
                     }
                 }
                 catch (SQLiteException)
@@ -241,10 +241,10 @@ namespace CynoTo.Desktop.DataAccess
                 {
                     // Therapeutic categories are 1000000 to 1999999.
                     int lowerBound = 999999, upperBound = 2000000;
-                    var comps = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
-                    if (comps != null && comps.Count > 0)
+                    var categories = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
+                    if (categories != null && categories.Count > 0)
                     {
-                        result = comps;
+                        result = categories;
                     }
                 }
                 catch (SQLiteException)
@@ -272,10 +272,10 @@ namespace CynoTo.Desktop.DataAccess
                     // Content titles are 5000000 to 5999999, which sits between the generic band
                     // and the company band.
                     int lowerBound = 4999999, upperBound = 6000000;
-                    var comps = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
-                    if (comps != null && comps.Count > 0)
+                    var categories = dbase.Table<Category>().Where(x => x.CategoryId > lowerBound && x.CategoryId < upperBound).ToList();
+                    if (categories != null && categories.Count > 0)
                     {
-                        result = comps;
+                        result = categories;
                     }
                 }
                 catch (SQLiteException)
@@ -386,10 +386,10 @@ namespace CynoTo.Desktop.DataAccess
                     // points to through DrugCategoryId. DISTINCT collapses the repeats from the
                     // join.
                     string command = string.Format("SELECT DISTINCT {0}.* from {0} JOIN {1} ON {1}.DrugCategoryId = {0}.CategoryId AND {1}.DataSubsetId = ?;", TableName, CategoryInfo.TableName);
-                    var comps = dbase.Query<Category>(command, Database.DataSubsetId);
-                    if (comps != null && comps.Count > 0)
+                    var categories = dbase.Query<Category>(command, Database.DataSubsetId);
+                    if (categories != null && categories.Count > 0)
                     {
-                        result = comps;
+                        result = categories;
                     }
                 }
                 catch (SQLiteException)

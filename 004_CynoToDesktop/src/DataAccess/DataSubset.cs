@@ -32,14 +32,14 @@ namespace CynoTo.Desktop.DataAccess
         /// This returns the number of rows inserted and closes the connection on both success and
         /// failure.
         /// </summary>
-        public static int InsertAll(List<DataSubset> datdaSubsets)
+        public static int InsertAll(List<DataSubset> dataSubsets)
         {
             using (var dbConnection = Database.DBConnection)
             {
                 try
                 {
                     var result = 0;
-                    result = dbConnection.InsertAll(datdaSubsets);
+                    result = dbConnection.InsertAll(dataSubsets);
                     dbConnection.Close();
                     return result;
                 }

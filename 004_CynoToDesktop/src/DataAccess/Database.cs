@@ -57,8 +57,8 @@ namespace CynoTo.Desktop.DataAccess
 
             if (String.Equals(AppDomain.CurrentDomain.FriendlyName, "CynoTo.Desktop.LocalServer.exe", StringComparison.OrdinalIgnoreCase))
             {
-                var RegistryPath = new CynoToRegistry();
-                AppFolder = RegistryPath.GetValue(CynoToRegistryKey.InstallFolder);
+                var registry = new CynoToRegistry();
+                AppFolder = registry.GetValue(CynoToRegistryKey.InstallFolder);
             }
             else
             {
@@ -231,8 +231,8 @@ namespace CynoTo.Desktop.DataAccess
                 List<BrandGeneric> brandGenerics = responseModel.BrandGenerics;
                 List<ItemCategory> itemCategories = responseModel.ItemCategories;
                 List<Prescription> prescriptions = responseModel.Prescriptions;
-                List<InteractionMaster> drugCategory = responseModel.InteractionMasters;
-                List<InteractionDetail> drugDetails = responseModel.InteractionDetails;
+                List<InteractionMaster> interactionMasters = responseModel.InteractionMasters;
+                List<InteractionDetail> interactionDetails = responseModel.InteractionDetails;
                 List<PrescriptionType> prescriptionTypes = responseModel.PrescriptionTypes;
                 List<DataSubset> dataSubsets = responseModel.DataSubsets;
                 List<AdBrand> adBrands = responseModel.AdBrands;
@@ -258,8 +258,8 @@ namespace CynoTo.Desktop.DataAccess
                     dbConnection.DeleteAll<AdBrand>();
 
                     dbConnection.InsertAll(categories);
-                    dbConnection.InsertAll(drugCategory);
-                    dbConnection.InsertAll(drugDetails);
+                    dbConnection.InsertAll(interactionMasters);
+                    dbConnection.InsertAll(interactionDetails);
                     dbConnection.InsertAll(items);
                     foreach (var price in prices)
                     {
@@ -286,7 +286,7 @@ namespace CynoTo.Desktop.DataAccess
                     profile.MinAppVersion = responseModel.MinAppVersion;
                     // This clears the cached profile so the next read picks up the new row.
                     AppProfile.ResetProfile(true);
-                    dbConnection.DeleteAll<AppProfile>(); // delete suvchies on the profile and replace with one from UpdateResponse
+                    dbConnection.DeleteAll<AppProfile>(); // delete the profile rows and replace them with the one updated from the response
                     dbConnection.Insert(profile);
 
                     // This must run after every table insert, since it reads views built over the

@@ -29,14 +29,14 @@ namespace CynoTo.Desktop.DataAccess
         /// <summary>
         /// Bulk insert. The connection is closed on both success and failure.
         /// </summary>
-        public static int InsertAll(List<PrescriptionType> presccriptionType)
+        public static int InsertAll(List<PrescriptionType> prescriptionTypes)
         {
             using (var dbConnection = Database.DBConnection)
             {
                 try
                 {
                     int result = 0;
-                    result = dbConnection.InsertAll(presccriptionType);
+                    result = dbConnection.InsertAll(prescriptionTypes);
                     dbConnection.Close();
 
                     return result;

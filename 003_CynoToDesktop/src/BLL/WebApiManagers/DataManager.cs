@@ -286,13 +286,13 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             try
             {
                 // Just Get the zip file first
-                List<byte> serilelizedJsonData = new List<byte>();
+                List<byte> serializedJsonData = new List<byte>();
                 using (var fileStream = File.Open(AppProfileManager.JsonZipFilePath, FileMode.Open))
                 {
                     // The file stream stays open until the decompression task finishes, because
                     // the await sits inside the using block. Moving the await outside would
                     // dispose the stream mid-read.
-                    serilelizedJsonData = await Task.Factory.StartNew(() =>
+                    serializedJsonData = await Task.Factory.StartNew(() =>
                         {
                             // Then decompress it and assign it to bytes
                             return DecompressFile(fileStream);
@@ -301,8 +301,8 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                 // This file is decoded as UTF-16 (Unicode), while DownloadData decodes the same
                 // kind of gzip payload as UTF-8. Both paths must match the encoding the server
                 // writes, or the JSON will not parse.
-                var responseJson = UnicodeEncoding.Unicode.GetString(serilelizedJsonData.ToArray(), 0, serilelizedJsonData.Count);
-                serilelizedJsonData = null;
+                var responseJson = UnicodeEncoding.Unicode.GetString(serializedJsonData.ToArray(), 0, serializedJsonData.Count);
+                serializedJsonData = null;
                 // Finally put the response to Json model
                 JsonDataModel json = await Task.Factory.StartNew(() => {
                     var model = JsonConvert.DeserializeObject<JsonDataModel>(responseJson);
@@ -699,8 +699,8 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
             itemsList.Clear();
             itemsList = null;
 
-            var prescriptionTypeList = updatedJson.Prescriptions;
-            dataUpdate.Prescriptions = prescriptionTypeList.Select(x => new CynoTo.Desktop.DataAccess.Prescription()
+            var prescriptionList = updatedJson.Prescriptions;
+            dataUpdate.Prescriptions = prescriptionList.Select(x => new CynoTo.Desktop.DataAccess.Prescription()
             {
                 ItemCategoryId=x.ItemCategoryId,
                 PrescriptionId=x.PrescriptionId,
@@ -708,19 +708,19 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                 PrescriptionTypeId=x.PrescriptionTypeId,
                 
             }).ToList();
-            prescriptionTypeList.Clear();
-            prescriptionTypeList = null;
+            prescriptionList.Clear();
+            prescriptionList = null;
 
-            var prescriptionList = updatedJson.PrescriptionTypes;
-            dataUpdate.PrescriptionTypes = prescriptionList.Select(x => new CynoTo.Desktop.DataAccess.PrescriptionType()
+            var prescriptionTypeList = updatedJson.PrescriptionTypes;
+            dataUpdate.PrescriptionTypes = prescriptionTypeList.Select(x => new CynoTo.Desktop.DataAccess.PrescriptionType()
             {
                PrescriptionTypeId=x.PrescriptionTypeId,
                TypeName=x.TypeName,
                TypeSequence=x.TypeSequence,
                TypeColour=x.TypeColour
             }).ToList();
-            prescriptionList.Clear();
-            prescriptionList = null;
+            prescriptionTypeList.Clear();
+            prescriptionTypeList = null;
 
             var adBrandList = updatedJson.AdBrands;
             dataUpdate.AdBrands = adBrandList.Select(x => new CynoTo.Desktop.DataAccess.AdBrand()
@@ -790,20 +790,20 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                         // read as a JSON status reply telling whether a subscription is needed.
                         if (responseMessage.Content.Headers.ContentType.MediaType == gZipMediaType.MediaType)
                         {
-                            var serilelizedJsonData = new List<byte>();
+                            var serializedJsonData = new List<byte>();
                             // Just Get the zip file first
                             using (Stream fileStream = await responseMessage.Content.ReadAsStreamAsync())
                             {
                                 // Then decompress it and assign it to bytes
-                                serilelizedJsonData = await Task.Factory.StartNew(() =>
+                                serializedJsonData = await Task.Factory.StartNew(() =>
                                 {
                                     return DecompressFile(fileStream);
                                 });
                             }
                             // The gzip payload is decoded as UTF-8 here.
-                            var responseJson = Encoding.UTF8.GetString(serilelizedJsonData.ToArray(), 0, serilelizedJsonData.Count);
-                            serilelizedJsonData.Clear();
-                            serilelizedJsonData = null;
+                            var responseJson = Encoding.UTF8.GetString(serializedJsonData.ToArray(), 0, serializedJsonData.Count);
+                            serializedJsonData.Clear();
+                            serializedJsonData = null;
                             try
                             {
                                 // The response is disposed before deserialising, so its buffers

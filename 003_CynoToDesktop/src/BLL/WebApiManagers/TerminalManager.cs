@@ -146,7 +146,7 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
         /// <param name="serverAuthenCode"></param>
         /// <param name="isDataDeleted"></param>
         /// <returns></returns>
-        public async System.Threading.Tasks.Task<FuncResult> UnegisterTerminal(string serverAuthenCode, bool isDataDeleted)
+        public async System.Threading.Tasks.Task<FuncResult> UnregisterTerminal(string serverAuthenCode, bool isDataDeleted)
         {
             var r = new FuncResult();
 
