@@ -135,9 +135,9 @@ namespace CynoTo.Desktop.ViewModels
                     var cat = ItemCategory.GetItemCategory(this.Id);
                     if (cat.ContentId == this.Id && cat.ContentId != null && !cat.IsBrandwise)
                     {
-                        TheraCtgId = (int)cat.TherapeuticId;
+                        TheraCtgId = cat.TherapeuticId;
                         DrugCtgId = (int)(cat.DrugCategoryId != null ? cat.DrugCategoryId : 0);
-                        ItemCtgId = (int)cat.ItemCategoryId;
+                        ItemCtgId = cat.ItemCategoryId;
                     }
                     return cat.IsBrandwise;
                 }

@@ -58,7 +58,6 @@ namespace CynoTo.Desktop.DataAccess
             var dbConnection = Database.DBConnection;
             try
             {
-                var queryResult = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId));
                 result = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId) && x.DrugCategoryId != null).Select(itemCat => itemCat.DrugCategoryId.Value).ToList();
             }
             catch (SQLiteException exception)
@@ -75,7 +74,7 @@ namespace CynoTo.Desktop.DataAccess
                 // paths.
                 if (dbConnection != null)
                 {
-                    (dbConnection as IDisposable).Dispose();
+                    dbConnection.Dispose();
                 }
             }
             return result;
@@ -87,7 +86,6 @@ namespace CynoTo.Desktop.DataAccess
 
             var dbConnection = Database.DBConnection;
             try {
-                var queryResult = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId));
                 // Returns one TherapeuticId per matched row, so duplicates are kept.
                 result = dbConnection.Table<ItemCategory>().Where(x => itemCategoryIds.Contains(x.ItemCategoryId)).Select(itemCat => itemCat.TherapeuticId).ToList();
             }
@@ -103,7 +101,7 @@ namespace CynoTo.Desktop.DataAccess
             {
                 if (dbConnection != null)
                 {
-                    (dbConnection as IDisposable).Dispose();
+                    dbConnection.Dispose();
                 }
             }
 

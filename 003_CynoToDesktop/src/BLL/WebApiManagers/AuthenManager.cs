@@ -180,9 +180,7 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                     httpClient.BaseAddress = AppProfileManager.ServerRootUrl;
                     httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
                     stringContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                    var response = await httpClient.PostAsync(url, stringContent);
-
-                    using (var responseMessage = response)
+                    using (var responseMessage = await httpClient.PostAsync(url, stringContent))
                     {
                         if (!responseMessage.IsSuccessStatusCode)
                         {

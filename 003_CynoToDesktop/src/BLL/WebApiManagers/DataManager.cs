@@ -66,9 +66,7 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                         if (response.IsValid)
                         {
                             AppProfileManager.FreeDataSets = response.CollectionOfDataSet;
-                            var action = ActionType.SelectDataSet;
-
-                            actionToPerform.SetAction(true, "", action);
+                            actionToPerform.SetAction(true, "", ActionType.SelectDataSet);
                             return actionToPerform;
                         }
 
@@ -361,11 +359,10 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                 try
                 {
                     using (var responseMessage = await client.GetAsync("Download/GetDownloadTime"))
-                    using (var message = responseMessage)
                     {
-                        if (message.IsSuccessStatusCode)
+                        if (responseMessage.IsSuccessStatusCode)
                         {
-                            var responseJson = await message.Content.ReadAsStringAsync();
+                            var responseJson = await responseMessage.Content.ReadAsStringAsync();
                             try
                             {
                                 response = JsonConvert.DeserializeObject<DataDownloadTimeModel>(responseJson);
@@ -749,14 +746,12 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
              var memoryList = new List<byte>();
              using (Stream gStream = new GZipStream(stream, CompressionMode.Decompress))
              {
-                 byte b = 0;
                  while (true)
                  {
                      int i = gStream.ReadByte();
                      if (i == -1)
                          break;
-                     b = (byte)i;
-                     memoryList.Add(b);
+                     memoryList.Add((byte)i);
                  }
              }
             return memoryList;

@@ -61,9 +61,7 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                     httpClient.BaseAddress = AppProfileManager.ServerRootUrl;
                     httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
                     stringContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                    var response = await httpClient.PostAsync("authen/register", stringContent);
-
-                    using (var responseMessage = response)
+                    using (var responseMessage = await httpClient.PostAsync("authen/register", stringContent))
                     {
                         if (responseMessage.IsSuccessStatusCode)
                         {
@@ -180,9 +178,7 @@ namespace CynoTo.Desktop.BLL.WebApiManagers
                     httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
                     stringContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
 
-                    var response = await httpClient.PostAsync("authen/unregister", stringContent);
-
-                    using (var responseMessage = response)
+                    using (var responseMessage = await httpClient.PostAsync("authen/unregister", stringContent))
                     {
                         if (responseMessage.IsSuccessStatusCode)
                         {
