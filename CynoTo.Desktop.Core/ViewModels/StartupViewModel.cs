@@ -478,12 +478,11 @@ namespace CynoTo.Desktop.ViewModels
 			VerifMessage = "";
 			IsIndeterminate = true;
 			LoadingMessage = "Checking your verification status...";
-			ActionToPerform response = await _authenManager.CheckIsVerified();
-			NextAction = response;
+			NextAction = await _authenManager.CheckIsVerified();
 
-			if (response.ActionDetail == ActionType.ReportError)
+			if (NextAction.ActionDetail == ActionType.ReportError)
 			{
-				OnReportError(new EventArgs(), response.Error);
+				OnReportError(new EventArgs(), NextAction.Error);
 			}
 			else if (NextAction.ActionDetail == ActionType.Register)
 			{
